@@ -139,7 +139,7 @@ partial class MainForm : Form {
             // counts as bad.
             if (full.Length <= 3) return true; // drive root
             string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows).TrimEnd('\\');
-            return full.StartsWith(win, StringComparison.OrdinalIgnoreCase);
+            return win.Length > 0 && full.StartsWith(win, StringComparison.OrdinalIgnoreCase);
         } catch { return true; }
     }
 
