@@ -12,6 +12,11 @@ static class Config {
     public static string Branch = "main";
     public static string GameExe = "WLO.exe";
     public static string KeepIfExists = "";
+    // The four GitHub addresses the patcher talks to; patcher.ini may point them elsewhere.
+    public static string ApiHost = "https://api.github.com";
+    public static string RawHost = "https://raw.githubusercontent.com";
+    public static string MediaHost = "https://media.githubusercontent.com";
+    public static string CodeloadHost = "https://codeload.github.com";
 
     // The install folder chosen last time is kept in the user's application-data folder.
     static string FolderFile { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WLOPatcher", "folder.txt"); } }

@@ -261,7 +261,7 @@ partial class MainForm : Form {
     }
 
     static List<RemoteFile> GetRemoteFiles(out bool truncated) {
-        string url = "https://api.github.com/repos/" + Config.Repo + "/git/trees/" + Uri.EscapeDataString(Config.Branch) + "?recursive=1";
+        string url = Config.ApiHost + "/repos/" + Config.Repo + "/git/trees/" + Uri.EscapeDataString(Config.Branch) + "?recursive=1";
         var resp = Http.GetAsync(url).Result;
         if (resp.StatusCode == HttpStatusCode.NotFound) throw new Exception("The client repository was not found (is it public?).");
         if (resp.StatusCode == HttpStatusCode.Conflict) throw new Exception("The client repository is empty - nothing to download yet.");
@@ -305,7 +305,7 @@ partial class MainForm : Form {
     }
 
     static string RawUrl(string repoPath) {
-        return "https://raw.githubusercontent.com/" + Config.Repo + "/" + Uri.EscapeDataString(Config.Branch) + "/" + EscapePath(repoPath);
+        return Config.RawHost + "/" + Config.Repo + "/" + Uri.EscapeDataString(Config.Branch) + "/" + EscapePath(repoPath);
     }
     static string FetchText(string url) {
         var resp = Http.GetAsync(url).Result;
@@ -355,13 +355,13 @@ partial class MainForm : Form {
         string local = LocalPath(folder, f.Path);
         Directory.CreateDirectory(Path.GetDirectoryName(local));
         string tmp = local + ".patching";
-        await Fetch("https://raw.githubusercontent.com/" + Config.Repo + "/" + Uri.EscapeDataString(Config.Branch) + "/" + EscapePath(f.Path), tmp).ConfigureAwait(false);
+        await Fetch(Config.RawHost + "/" + Config.Repo + "/" + Uri.EscapeDataString(Config.Branch) + "/" + EscapePath(f.Path), tmp).ConfigureAwait(false);
         // LFS pointer files are tiny text - grab the real file from media.githubusercontent
         var info = new FileInfo(tmp);
         // A pointer file is small text starting with the LFS version line; the real content is
         // then fetched over the same temporary file.
         if (info.Length < 300 && File.ReadAllText(tmp).StartsWith("version https://git-lfs")) {
-            await Fetch("https://media.githubusercontent.com/media/" + Config.Repo + "/" + Uri.EscapeDataString(Config.Branch) + "/" + EscapePath(f.Path), tmp).ConfigureAwait(false);
+            await Fetch(Config.MediaHost + "/media/" + Config.Repo + "/" + Uri.EscapeDataString(Config.Branch) + "/" + EscapePath(f.Path), tmp).ConfigureAwait(false);
         }
         // Downloaded files are not hash-checked here; the next run's comparison catches any
         // mismatch.
@@ -375,7 +375,7 @@ partial class MainForm : Form {
         string zip = Path.Combine(Path.GetTempPath(), "wlo_client_" + Guid.NewGuid().ToString("N") + ".zip");
         try {
             Status("Downloading the whole game...", 0, 1, "Downloading the game...");
-            Fetch("https://codeload.github.com/" + Config.Repo + "/zip/refs/heads/" + Uri.EscapeDataString(Config.Branch), zip).Wait();
+            Fetch(Config.CodeloadHost + "/" + Config.Repo + "/zip/refs/heads/" + Uri.EscapeDataString(Config.Branch), zip).Wait();
             Status("Unpacking...", 0, 1, "Unpacking...");
             using (var arch = ZipFile.OpenRead(zip)) {
                 int n = 0;
