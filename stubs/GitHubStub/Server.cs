@@ -101,8 +101,9 @@ public class Server : IDisposable {
         string path = Path.Combine(root, owner, name, branchPath);
         if (!File.Exists(path)) return 404;
         body = File.ReadAllBytes(path);
+        if (!lfs) return 200;
         var oid = Regex.Match(Encoding.UTF8.GetString(body), @"^version https://git-lfs\S*\noid sha256:([0-9a-f]{64})\n");
-        if (!lfs || !oid.Success) return 200;
+        if (!oid.Success) return 200;
         string obj = Path.Combine(root, owner, name, ".lfs", oid.Groups[1].Value);
         if (!File.Exists(obj)) return 404;
         body = File.ReadAllBytes(obj);
@@ -113,10 +114,11 @@ public class Server : IDisposable {
     int Zip(string owner, string name, string branch, out byte[] body) {
         body = new byte[0];
         string dir = Path.Combine(root, owner, name, branch);
-        if (Files(dir).Length == 0) return 404;
+        var files = Files(dir);
+        if (files.Length == 0) return 404;
         using (var ms = new MemoryStream()) {
             using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
-                foreach (var f in Files(dir))
+                foreach (var f in files)
                     using (var e = zip.CreateEntry(name + "-" + branch + "/" + Relative(dir, f)).Open()) {
                         byte[] data = File.ReadAllBytes(f);
                         e.Write(data, 0, data.Length);
