@@ -173,11 +173,10 @@ partial class MainForm : Form {
         Log("Checking for updates...");
         bool truncated;
         var remote = GetRemoteFiles(out truncated);
-        // The zip path overwrites every entry without hash checks, so it always rewrites the whole
-        // client.
-        if (truncated) { Log("The file list is too big to compare, downloading the whole client instead."); DownloadZip(folder); return; }
-
         var keep = new HashSet<string>(Config.KeepIfExists.Split(',').Select(x => x.Trim().Replace('\\', '/')).Where(x => x.Length > 0), StringComparer.OrdinalIgnoreCase);
+        // The zip path overwrites every entry without hash checks, so it always rewrites the whole
+        // client but for the kept files that exist.
+        if (truncated) { Log("The file list is too big to compare, downloading the whole client instead."); DownloadZip(folder, keep); return; }
 
         var parts = remote.Where(x => x.Path.EndsWith(".parts")).ToList();
         // Piece files are named <name>.part followed by exactly three digits; they and the .parts
@@ -308,9 +307,10 @@ partial class MainForm : Form {
         return Config.RawHost + "/" + Config.Repo + "/" + Uri.EscapeDataString(Config.Branch) + "/" + EscapePath(repoPath);
     }
     static string FetchText(string url) {
-        var resp = Http.GetAsync(url).Result;
-        resp.EnsureSuccessStatusCode();
-        return resp.Content.ReadAsStringAsync().Result;
+        using (var resp = Http.GetAsync(url).Result) {
+            resp.EnsureSuccessStatusCode();
+            return resp.Content.ReadAsStringAsync().Result;
+        }
     }
     static Dictionary<string, string> ParseManifest(string text) {
         var d = new Dictionary<string, string>();
@@ -369,7 +369,7 @@ partial class MainForm : Form {
         File.Move(tmp, local);
     }
 
-    void DownloadZip(string folder) {
+    void DownloadZip(string folder, HashSet<string> keep) {
         // A unique name keeps concurrent runs from sharing one temporary zip; it is deleted even
         // when unpacking fails.
         string zip = Path.Combine(Path.GetTempPath(), "wlo_client_" + Guid.NewGuid().ToString("N") + ".zip");
@@ -387,10 +387,21 @@ partial class MainForm : Form {
                     // are directories, so both are skipped.
                     if (slash < 0 || entry.FullName.EndsWith("/")) continue;
                     string rel = entry.FullName.Substring(slash + 1);
-                    string dest = LocalPath(folder, rel);
-                    if (dest == null) continue;
+                    // Pieces are not saved as files: each .parts manifest joins its pieces into the
+                    // real file, in order, straight from the zip.
+                    if (Regex.IsMatch(rel, @"\.part\d{3}$")) continue;
+                    bool split = rel.EndsWith(".parts");
+                    string dest = LocalPath(folder, split ? rel.Substring(0, rel.Length - ".parts".Length) : rel);
+                    if (dest == null || (keep.Contains(rel) && File.Exists(dest))) continue;
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));
-                    entry.ExtractToFile(dest, true);
+                    if (!split) entry.ExtractToFile(dest, true);
+                    else {
+                        Dictionary<string, string> man;
+                        using (var r = new StreamReader(entry.Open())) man = ParseManifest(r.ReadToEnd());
+                        using (var outFs = File.Create(dest))
+                            for (int i = 1; i <= int.Parse(man["parts"]); i++)
+                                using (var inFs = arch.GetEntry(string.Format("{0}.part{1:000}", entry.FullName.Substring(0, entry.FullName.Length - ".parts".Length), i)).Open()) inFs.CopyTo(outFs);
+                    }
                     if ((n % 100) == 0) Status("Unpacking the game files...", n, arch.Entries.Count, string.Format("Unpacking {0} / {1}", n, arch.Entries.Count));
                 }
             }

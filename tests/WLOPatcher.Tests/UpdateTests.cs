@@ -66,6 +66,8 @@ public class UpdateTests {
         Assert.Contains("The file list is too big to compare, downloading the whole client instead.", log);
         Assert.Equal(File.ReadAllText(Path.Combine(Repos, "demo/client/main/data/maps/town.txt")), File.ReadAllText(Path.Combine(dir, "data/maps/town.txt")));
         Assert.False(Directory.Exists(Path.Combine(dir, "client-main")));
+        Assert.Equal("World data joined from two pieces: first piece, second piece.\n", File.ReadAllText(Path.Combine(dir, "data/world.pak")));
+        Assert.Empty(Directory.GetFiles(Path.Combine(dir, "data"), "*.part*"));
     }
 
     [Fact]
