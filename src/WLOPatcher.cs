@@ -391,7 +391,8 @@ partial class MainForm : Form {
                     // real file, in order, straight from the zip.
                     if (Regex.IsMatch(rel, @"\.part\d{3}$")) continue;
                     bool split = rel.EndsWith(".parts");
-                    string dest = LocalPath(folder, split ? rel.Substring(0, rel.Length - ".parts".Length) : rel);
+                    string real = split ? rel.Substring(0, rel.Length - ".parts".Length) : rel;
+                    string dest = LocalPath(folder, real);
                     if (dest == null || (keep.Contains(rel) && File.Exists(dest))) continue;
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));
                     if (!split) entry.ExtractToFile(dest, true);
@@ -400,7 +401,7 @@ partial class MainForm : Form {
                         using (var r = new StreamReader(entry.Open())) man = ParseManifest(r.ReadToEnd());
                         using (var outFs = File.Create(dest))
                             for (int i = 1; i <= int.Parse(man["parts"]); i++)
-                                using (var inFs = arch.GetEntry(string.Format("{0}.part{1:000}", entry.FullName.Substring(0, entry.FullName.Length - ".parts".Length), i)).Open()) inFs.CopyTo(outFs);
+                                using (var inFs = arch.GetEntry(string.Format("{0}{1}.part{2:000}", entry.FullName.Substring(0, slash + 1), real, i)).Open()) inFs.CopyTo(outFs);
                     }
                     if ((n % 100) == 0) Status("Unpacking the game files...", n, arch.Entries.Count, string.Format("Unpacking {0} / {1}", n, arch.Entries.Count));
                 }
