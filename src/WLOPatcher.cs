@@ -44,7 +44,7 @@ partial class MainForm : Form {
 
     public MainForm() {
         Text = Config.Title;
-        ClientSize = new Size(720, 555);
+        ClientSize = new Size(720, BannerH + PanelH);
         FormBorderStyle = FormBorderStyle.FixedSingle;
         MaximizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
@@ -81,7 +81,7 @@ partial class MainForm : Form {
 
         log.Location = new Point(16, 16); log.Size = new Size(688, 373);
         log.HorizontalScrollbar = true; log.Visible = false; log.BackColor = Color.FromArgb(20, 24, 54);
-        log.ForeColor = Color.FromArgb(210, 220, 255); log.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
+        log.ForeColor = Color.FromArgb(210, 220, 255); log.BorderStyle = BorderStyle.FixedSingle;
 
         lnkDetails.Click += (s, e) => { log.Visible = !log.Visible; if (log.Visible) log.BringToFront(); };
 
