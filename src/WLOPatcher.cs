@@ -182,7 +182,7 @@ partial class MainForm : Form {
         // Piece files are named <name>.part followed by exactly three digits; they and the .parts
         // manifests are removed from the normal list so they are never saved into the game folder
         // as files.
-        var partNames = new HashSet<string>(remote.Where(x => Regex.IsMatch(x.Path, @"\.part\d{3}$")).Select(x => x.Path));
+        var partNames = new HashSet<string>(remote.Where(x => Regex.IsMatch(x.Path, PieceName)).Select(x => x.Path));
         remote = remote.Where(x => !x.Path.EndsWith(".parts") && !partNames.Contains(x.Path)).ToList();
 
         // big files: <name>.parts manifests pointing at .part001, .part002...
@@ -312,6 +312,8 @@ partial class MainForm : Form {
             return resp.Content.ReadAsStringAsync().Result;
         }
     }
+    // The name of a piece of a split file ends in .part and three digits.
+    const string PieceName = @"\.part\d{3}$";
     static Dictionary<string, string> ParseManifest(string text) {
         var d = new Dictionary<string, string>();
         foreach (var line in text.Split('\n')) {
@@ -389,7 +391,7 @@ partial class MainForm : Form {
                     string rel = entry.FullName.Substring(slash + 1);
                     // Pieces are not saved as files: each .parts manifest joins its pieces into the
                     // real file, in order, straight from the zip.
-                    if (Regex.IsMatch(rel, @"\.part\d{3}$")) continue;
+                    if (Regex.IsMatch(rel, PieceName)) continue;
                     bool split = rel.EndsWith(".parts");
                     string real = split ? rel.Substring(0, rel.Length - ".parts".Length) : rel;
                     string dest = LocalPath(folder, real);
