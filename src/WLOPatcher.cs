@@ -401,8 +401,9 @@ partial class MainForm : Form {
                     else {
                         Dictionary<string, string> man;
                         using (var r = new StreamReader(entry.Open())) man = ParseManifest(r.ReadToEnd());
+                        int parts = int.Parse(man["parts"]);
                         using (var outFs = File.Create(dest))
-                            for (int i = 1; i <= int.Parse(man["parts"]); i++)
+                            for (int i = 1; i <= parts; i++)
                                 using (var inFs = arch.GetEntry(string.Format("{0}{1}.part{2:000}", entry.FullName.Substring(0, slash + 1), real, i)).Open()) inFs.CopyTo(outFs);
                     }
                     if ((n % 100) == 0) Status("Unpacking the game files...", n, arch.Entries.Count, string.Format("Unpacking {0} / {1}", n, arch.Entries.Count));
